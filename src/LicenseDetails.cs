@@ -1,0 +1,1 @@
+record LicenseDetails(bool IsTrial, DateOnly? ExpiryDate, int? MaxUsers, string Holder);

@@ -1,0 +1,101 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Linq;
+using Oblatix.ManicTime.Server.Logging;
+using Oblatix.ManicTime.Server.Memory;
+using Oblatix.ManicTime.Server.Queries.Timeline;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.Providers;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Timelines.Queries.ItemsInSchedule;
+using Oblatix.ManicTime.Server.Tenants;
+using Oblatix.ManicTime.Server.UiHandlers.Administration.Users.ListPartial;
+using Oblatix.ManicTime.Server.UiHandlers.Administration.Users.UserImport;
+using Oblatix.ManicTime.Server.Workers;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.BackgroundServices.ApplicationBackgroundServices;
+using Oblatix.ManicTime.Shared.Documents;
+using Oblatix.ManicTime.Shared.Enums;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Settings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Utils;
+using Oblatix.ManicTimeServer.ActionLog;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.Leaves;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.TagCombinationLists;
+using Oblatix.ManicTime.Server.AutomaticActivities.TagCombinationLists;
+using Oblatix.ManicTime.Server.AutomaticActivities.PatternRules;
+
+namespace Oblatix.ManicTime.Server.Users {
+    public partial class UserService : IUserService {
+        /// <summary>
+        /// Clears everything tied to the user, then deletes the user record. If any step throws,
+        /// the steps after it do not run and the user record stays.
+        /// </summary>
+        public async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken) {
+            using var p = Profiler.Task("UserService.RemoveAllUserReferences");
+
+            // The steps in this block run inside a user context for this user, with no
+            // authorization token and the user's own settings scope. The scope is disposed before
+            // the team and settings steps.
+            using (var context = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId)))) {
+                await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+
+                await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
+                await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
+                await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
+                // All annual leave records are loaded and filtered in memory, so this step grows
+                // with the total record count, not with this user's.
+                AnnualLeave[] data1 = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(yr => yr.UserId == user.UserId).ToArray();
+                foreach (AnnualLeave i in data1) {
+                    await _annualLeaveDatabase.DeleteAsync(i.Id, CancellationToken.None).ConfigureAwait(false);
+                }
+
+                if (_multitenancySettings.Enabled) {
+                    await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
+                    await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
+                    
+                    using var collection3 = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                    collection3.DeleteAll();
+                    await collection3.CommitAsync(cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            var data2 = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            foreach (var item in data2) {
+                // Only teams that contain the user are saved again. Other teams are not rewritten.
+                if (item.Members.Any(member => member.UserId == user.UserId)) {
+                    await _teamDatabase.SaveAsync(item.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
+
+            // The updater only covers the "User" scope for this user ID. Every root key is deleted
+            // and email report leftovers are collected, all in one commit. Nothing is saved unless
+            // the commit is reached.
+            using (var updater = await _globalAppSettings.GetUpdaterAsync([new SettingsScope("User", user.UserId.ToString())], cancellationToken: cancellationToken).ConfigureAwait(false)) {
+                foreach (var key in updater.GetAllRootKeys()) {
+                    updater.Delete(key);
+                }
+                updater.CollectUserEmailReportGarbage(user.UserId, _logger);
+                await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            if (!_multitenancySettings.Enabled) {
+                using var div2 = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                // Only assignments whose UserId matches are removed.
+                div2.DeleteRange(x => x.UserId == user.UserId);
+                await div2.CommitAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            // This runs last, so a failure in any earlier step leaves the user record in place.
+            await _userDatabase.DeleteAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        }
+    }
+}
