@@ -49,6 +49,7 @@ public class StartupServiceController
         }
         catch (TimeoutException)
         {
+            timeoutSource.Cancel();
             ApplicationLog.WriteInfo("Startup services did not stop within {0}", timeout);
         }
     }
