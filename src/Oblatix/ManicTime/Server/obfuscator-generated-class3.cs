@@ -63,7 +63,7 @@ namespace Oblatix.ManicTime.Server
 
                 // SingleOrDefault throws if more than one user matches; that error is caught below
                 // and yields the fallback message.
-                var owner = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false)).SingleOrDefault();
+                var owner = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerUserId).ConfigureAwait(false)).SingleOrDefault();
 
                 return Tuple.Create(
                     timelineKey,

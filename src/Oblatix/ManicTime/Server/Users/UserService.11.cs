@@ -15,7 +15,7 @@ public partial class UserService : IUserService
         // starts.
         foreach (var user in users)
         {
-            await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+            await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Oblatix.ManicTime.Server.Users
 
                 user = user.Update(
                     email,
-                    user.Name,
+                    user.DisplayName,
                     email);
 
                 if (user.Password != null)
@@ -74,10 +74,10 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task<bool> IsOperationAllowedAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken)
         {
             var currentAuthenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-            var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
+            var isUserCountBelowLicenseLimit = await CanCreateUserAsync(cancellationToken)
                 .ConfigureAwait(false);
             return new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(currentAuthenticationType, currentUserId, isUserCountBelowLicenseLimit))
-                .GetAllowedOperations(user).Contains(serverUserOperation);
+                .GetUserAllowedOperations(user).Contains(serverUserOperation);
         }
 
         public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
@@ -106,7 +106,7 @@ namespace Oblatix.ManicTime.Server.Users
                     1,
                     null);
 
-                var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
+                var isUserCountBelowLicenseLimit = await CanCreateUserAsync(cancellationToken)
                     .ConfigureAwait(false);
                 if (!isUserCountBelowLicenseLimit)
                 {

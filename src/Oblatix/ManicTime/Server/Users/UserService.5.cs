@@ -60,7 +60,7 @@ namespace Oblatix.ManicTime.Server.Users
 							name: userDetails.Name ?? "");
 
 						// Ако е достигнат лицеза, създава потребителя като архивиран.
-						var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+						var isUserCountBelowLicenseLimit = await CanCreateUserAsync(cancellationToken).ConfigureAwait(false);
 						// Over the limit, the user is still created and saved, only archived.
 						if (!isUserCountBelowLicenseLimit)
 							user = user.Archive();
@@ -73,7 +73,7 @@ namespace Oblatix.ManicTime.Server.Users
 				else if (user.Username != (userSource.Username ?? ""))
 				{
 					// A null username is treated as empty, so null and "" never cause a save.
-					user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey), cancellationToken).ConfigureAwait(false);
+					user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
 				}
 
 				return new GetOrCreateUserResult(user, true);
@@ -84,7 +84,7 @@ namespace Oblatix.ManicTime.Server.Users
 		{
 			var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
 			// The limit is read once and applies to every user in the batch.
-			var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+			var isUserCountBelowLicenseLimit = await CanCreateUserAsync(cancellationToken).ConfigureAwait(false);
 
 			var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
 			// ToDictionary throws if two users share a UserId.

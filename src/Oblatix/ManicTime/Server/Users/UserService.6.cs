@@ -27,9 +27,9 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<bool> CanCreateUserAsync(CancellationToken cancellationToken)
         {
-            var limits = _licenseReader.GetCurrent();
+            var limits = _licenseReader.GetLicense();
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false}, cancellationToken).ConfigureAwait(false);
-            return users.Length < (limits?.Users.Max ?? 1);
+            return users.Length < (limits?.Details.MaxUsers ?? 1);
         }
 
         public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)

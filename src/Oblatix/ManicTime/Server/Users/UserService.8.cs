@@ -73,7 +73,7 @@ namespace Oblatix.ManicTime.Server.Users {
                 }
             }
 
-            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await RemoveUserFromGlobalCustomWorkTimes(user.UserId, cancellationToken).ConfigureAwait(false);
             await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
             // The updater only covers the "User" scope for this user ID. Every root key is deleted

@@ -33,7 +33,7 @@ public partial class UserService : IUserService
                  groups.Where(x =>
                      1 < x.Value.Length))
         {
-            ServerUser? windowsUser = (_globalAppSettings.GetSnapshot().AuthenticationType() == "Windows")
+            WindowsUser? windowsUser = (_globalAppSettings.GetSnapshot().AuthenticationType() == "Windows")
                 ? _windowsUserFinder.Find(username)
                 : null;
 

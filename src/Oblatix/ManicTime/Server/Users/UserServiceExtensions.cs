@@ -10,7 +10,7 @@ public static class UserServiceExtensions
         int currentUserId,
         CancellationToken cancellationToken = default)
     {
-        var results = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
+        var results = await userService.GetAllowedOperationsForUsersAsync(currentUserId, new[] { user }, cancellationToken).ConfigureAwait(false);
         // Single throws unless exactly one result comes back, which a one-user batch is expected
         // to give.
         return results.Single().Value;
