@@ -31,9 +31,9 @@ internal class DailySignatureProvider
 
         var dbMetadatas = await _database.GetMetadataAsync("ReportingIndexTimeLog", DocumentQuery.All, CancellationToken.None);
 
-        // Picks the smallest UpdatedUtcTime among the metadata; with no metadata this stays null.
+        // Picks the most recent (largest) UpdatedUtcTime among the metadata; with no metadata this stays null.
         DateTime? mostRecentMetadataDateTime = dbMetadatas
-            .MinBy(w => w.UpdatedUtcTime)
+            .MaxBy(w => w.UpdatedUtcTime)
             ?.UpdatedUtcTime;
 
         DateOnly? mostRecentMetadataDateOnly = mostRecentMetadataDateTime == null

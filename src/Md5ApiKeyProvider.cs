@@ -25,12 +25,12 @@ internal class Md5ApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string?> GetHashedApiKeyAsync()
     {
         var license = _licenseProvider.GetLicense();
-        if (license == null || license.yjn.yjp)
+        if (license == null || license.Details.IsTrial)
             return null;
 
         // The licence value is hashed with MD5 and sent as Base64.
-        if (license.yjm.yju != default)
-            return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(license.yjm.yjw)));
+        if (license.Key.LicenseType != default)
+            return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(license.Key.Format())));
 
         return await _dailySignatureProvider.GetSignatureAsync();
     }

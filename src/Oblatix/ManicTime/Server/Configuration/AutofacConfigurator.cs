@@ -3,6 +3,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Logging;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 
@@ -29,6 +30,12 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
             .AsImplementedInterfaces()
             .SingleInstance();
 
+        // One WebCat key provider: the settings key when multitenant, else the licence or daily signature.
+        if (appSettings.GetSnapshot().MultitenancyEnabled())
+            builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        else
+            builder.RegisterType<Md5ApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+
         builder.RegisterInstance(appSettings);
         builder.RegisterInstance(startupArguments);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
@@ -47,5 +54,6 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         !typeof(ControllerBase).IsAssignableFrom(type) &&
         !typeof(Attribute).IsAssignableFrom(type) &&
         !typeof(ILoggerProvider).IsAssignableFrom(type) &&
+        !typeof(IWebCatApiKeyProvider).IsAssignableFrom(type) &&
         type.GetConstructors().Length > 0;
 }
