@@ -1,16 +1,21 @@
+using System.Reactive.Subjects;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Server.Configuration;
 
 /// <summary>
 /// Builds the container: every class of the program as a single instance, as itself and as its
-/// interfaces, then the registrations that need more than that.
+/// interfaces (Windows-only classes only on Windows), then the registrations that need more than that.
 /// </summary>
 public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArguments startupArguments)
 {
@@ -32,6 +37,9 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(appSettings);
         builder.RegisterInstance(startupArguments);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        // One subject: team saves go in as its observer and come out to every subscriber of the observable.
+        builder.RegisterInstance(new Subject<TeamSaved>()).As<IObservable<TeamSaved>>().As<IObserver<TeamSaved>>();
+        builder.RegisterActiveDirectory();
 
         IContainer? container = null;
         builder.Register(_ => container!).As<IContainer>().ExternallyOwned();
@@ -47,5 +55,6 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         !typeof(ControllerBase).IsAssignableFrom(type) &&
         !typeof(Attribute).IsAssignableFrom(type) &&
         !typeof(ILoggerProvider).IsAssignableFrom(type) &&
+        (OperatingSystem.IsWindows() || !type.GetCustomAttributes<SupportedOSPlatformAttribute>().Any(a => a.PlatformName.StartsWith("windows"))) &&
         type.GetConstructors().Length > 0;
 }
