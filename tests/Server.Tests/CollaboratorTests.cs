@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
+using Oblatix.ManicTime.Shared.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 
 namespace Server.Tests;
@@ -92,6 +93,14 @@ public class CollaboratorTests
         var kept = snapshot.GetEmailReportingReports()[0];
         Assert.Equal((4, new TimeOnly(8, 0), EmailReportType.Overtime, "a@b.c"), (kept.UserId, kept.StartTime, kept.EmailReportType, kept.Recipients[0]));
         Assert.Equal(["r2"], snapshot.GetEmailReportingStateReports().Select(r => r.Id));
+
+        // An updater over a scope without email reporting does not copy the global reports into it.
+        using (var updater = await server.Settings.GetUpdaterAsync([SettingsScopes.User(4)]))
+        {
+            updater.CollectUserEmailReportGarbage(4, NullLogger.Instance);
+            await updater.CommitAsync();
+        }
+        Assert.DoesNotContain("emailReporting", File.ReadAllText(Path.Combine(server.Dir, "data/settings/user-4.json")));
     }
 
     [Fact]
