@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.Tenants;
 using Oblatix.ManicTime.Shared.Settings;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
@@ -32,7 +33,7 @@ public class GlobalAppSettings
     /// Edits the current user context's scope, or the global scope when there is none.
     /// </summary>
     public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken = default) =>
-        GetUpdaterAsync([SettingsScopes.Global], cancellationToken);
+        GetUpdaterAsync([UserContext.Current?.SettingsScope ?? SettingsScopes.Global], cancellationToken);
 
     /// <summary>
     /// Reads go through the given scopes, the last one first, then the global scope and the base

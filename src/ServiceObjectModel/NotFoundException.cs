@@ -1,0 +1,3 @@
+namespace ServiceObjectModel;
+
+public class NotFoundException(string message) : Exception(message);
