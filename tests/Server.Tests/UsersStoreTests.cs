@@ -1,0 +1,94 @@
+using System.Xml.Linq;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Server.Tests;
+
+public class UsersStoreTests
+{
+    [Fact]
+    public async Task QueriesLeaveOutArchivedAndDeletedUnlessAsked()
+    {
+        using var server = new TestServer();
+        var users = server.Get<IUserDatabase>();
+        var ann = await users.SaveAsync(ServerUser.CreateNew("ManicTime", "ann@example.com", "Ann@example.com", "Ann"), default);
+        await users.SaveAsync(ServerUser.CreateNew("ManicTime", "bob@example.com", "bob@example.com", "Bob").Archive(), default);
+        await users.SaveAsync(ServerUser.CreateNew("Windows", "S-1-5-21", @"domain\carl", "Carl").Delete(), default);
+        await users.SaveAsync(ann.Update("ann2@example.com", "Ann", "ann2@example.com"), default);
+
+        async Task<string> Ids(UserDatabaseQuery query) => string.Join(",", (await users.GetAsync(query, default)).Select(u => u.UserId));
+        var all = UserDatabaseQuery.All;
+        Assert.Equal("1", await Ids(all));
+        Assert.Equal("1,2", await Ids(all with { IncludeArchived = true }));
+        Assert.Equal("1,3", await Ids(all with { IncludeMarkedAsDeleted = true }));
+        Assert.Equal("2", await Ids(all.WithUserTypeAndKey("ManicTime", "BOB@example.com") with { IncludeArchived = true }));
+        Assert.Equal("1", await Ids(all.WithUserTypeAndKey("ManicTime", "ann2@example.com")));
+        Assert.Empty(await Ids(all.WithUserIds(2, 3)));
+        Assert.Equal("1,2", string.Join(",", (await users.GetAllUsersAsync(default)).Select(u => u.UserId)));
+        Assert.Equal("ann2@example.com", Assert.Single(await users.GetUsersAsync(default, 1, 3)).Username);
+    }
+
+    [Fact]
+    public void TransitionsSetWhatTheirNamesSay()
+    {
+        var date = new DateTime(2026, 1, 2);
+        var user = ServerUser.CreateNew("ManicTime", "k", "u", "n", lockSecret: "lock");
+        var unlocked = user.Unlock("hash", "token", "cookie");
+        Assert.Equal((null, "hash", "token", "cookie"), (unlocked.LockSecret, unlocked.Password, unlocked.Token, unlocked.CookieSecret));
+        Assert.Equal("lock2", unlocked.Lock("lock2").LockSecret);
+
+        var forgot = unlocked.ForgetPassword("reset", date);
+        Assert.Equal(("reset", date), (forgot.PasswordResetSecret, forgot.PasswordResetDate));
+        foreach (var reset in new[] { forgot.ResetPassword("h2", "t2", "c2"), forgot.ResetPasswordHard("h2", "t2", "c2") })
+            Assert.Equal(("h2", "t2", "c2", null, null), (reset.Password, reset.Token, reset.CookieSecret, reset.PasswordResetSecret, reset.PasswordResetDate));
+        var removed = forgot.RemoveResetPassword();
+        Assert.Equal((null, null, "hash"), (removed.PasswordResetSecret, removed.PasswordResetDate, removed.Password));
+
+        Assert.True(user.Archive().Archived && user.Deactivate().Deactivated && user.Delete().Deleted);
+        Assert.Equal((5, "bounced"), (user.SetPrimaryTeamId(5).PrimaryTeamId, user.SetMailError("bounced").MailError));
+        var updated = user.Update("u2", "n2", "k2");
+        Assert.Equal(("u2", "n2", "k2"), (updated.Username, updated.DisplayName, updated.UserKey));
+        Assert.Equal(("u", "lock", false), (user.Username, user.LockSecret, user.Archived));
+    }
+
+    [Fact]
+    public void PasswordHashIsSaltedAndCheckedAndSecretsOutliveARestart()
+    {
+        using var server = new TestServer();
+        var hasher = new PasswordHasher();
+        var hash = hasher.HashPassword("pa55word");
+        Assert.NotEqual(hash, hasher.HashPassword("pa55word"));
+        Assert.True(hasher.VerifyPassword("pa55word", hash));
+        Assert.False(hasher.VerifyPassword("pa55worD", hash));
+        Assert.False(hasher.VerifyPassword("pa55word", null));
+
+        server.Get<SecuritySettings>().Apply();
+        var encrypted = TripleDesCipher.EncryptText("lock secret");
+        Assert.DoesNotContain("lock", encrypted);
+        new SecuritySettings(server.Settings).Apply();
+        Assert.Equal("lock secret", TripleDesCipher.DecryptText(encrypted));
+    }
+
+    [Theory]
+    [InlineData("key-1_a", true)]
+    [InlineData("../key", false)]
+    [InlineData("key.xml", false)]
+    [InlineData("", false)]
+    public void KeyFileNameMayHoldOnlyLettersDigitsDashAndUnderscore(string friendlyName, bool stored)
+    {
+        using var server = new TestServer();
+        server.Get<SecuritySettings>().Apply();
+        var repository = server.Get<FileSystemXmlRepository>();
+
+        var store = () => repository.StoreElement(new XElement("key"), friendlyName);
+        if (!stored)
+        {
+            Assert.Throws<InvalidOperationException>(store);
+            return;
+        }
+
+        store();
+        Assert.Equal("key", Assert.Single(repository.GetAllElements()).Name.LocalName);
+    }
+}
