@@ -43,6 +43,7 @@ public class Startup(IConfiguration configuration, IContainer container, Assembl
     {
         app.UseRouting();
         app.UseAuthentication();
+        app.UseUi();
         app.UseAuthorization();
         app.UseEndpoints(endpoints =>
         {
