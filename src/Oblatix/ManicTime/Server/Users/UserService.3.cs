@@ -1,13 +1,10 @@
 using System.Security.Principal;
 using Autofac;
 using Oblatix.ManicTime.Server.AppSettings;
-using Oblatix.ManicTime.Server.Authority;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DateAndTimeUtils;
 using Oblatix.ManicTime.Shared.LeaveOfAbsence;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;

@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using Autofac;
 using Oblatix.ManicTime.Server.AppSettings;
-using Oblatix.ManicTime.Server.Avatars;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Teams;
-using Oblatix.ManicTime.Server.Timelines.Aggregations;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;

@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Threading;
 using Oblatix.ManicTime.Shared.Users;
 using System;
 using System.Collections.Generic;

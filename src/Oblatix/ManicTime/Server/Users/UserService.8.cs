@@ -3,32 +3,18 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using Oblatix.ManicTime.Server.Logging;
-using Oblatix.ManicTime.Server.Memory;
-using Oblatix.ManicTime.Server.Queries.Timeline;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.Providers;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Timelines.Queries.ItemsInSchedule;
 using Oblatix.ManicTime.Server.Tenants;
-using Oblatix.ManicTime.Server.UiHandlers.Administration.Users.ListPartial;
-using Oblatix.ManicTime.Server.UiHandlers.Administration.Users.UserImport;
-using Oblatix.ManicTime.Server.Workers;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.BackgroundServices.ApplicationBackgroundServices;
-using Oblatix.ManicTime.Shared.Documents;
-using Oblatix.ManicTime.Shared.Enums;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utils;
-using Oblatix.ManicTimeServer.ActionLog;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.Leaves;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.TagCombinationLists;
-using Oblatix.ManicTime.Server.AutomaticActivities.TagCombinationLists;
-using Oblatix.ManicTime.Server.AutomaticActivities.PatternRules;
 
 namespace Oblatix.ManicTime.Server.Users {
     public partial class UserService : IUserService {

@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Server.Exceptions;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
-using Oblatix.ManicTime.Server.Plugins.Api;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
@@ -11,13 +10,9 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Notifications;
-using Oblatix.ManicTime.Shared.Privileges;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Rules;
-using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Timelines.Fragments;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -122,5 +117,14 @@ public partial class UserService : IUserService
                 processed.Add(duplicateUser.Username);
             }
         }
+    }
+
+    /// <summary>
+    /// Sets the username of the stored user, keeping its display name and key.
+    /// </summary>
+    public async Task UpdateUserNameAsync(int userId, string newName, CancellationToken cancellationToken)
+    {
+        var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false)).Single();
+        await _userDatabase.SaveAsync(user.Update(newName, user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
     }
 }

@@ -73,6 +73,33 @@ public class WindowsUserFinder : IWindowsUserFinder
 	}
 
 	[SupportedOSPlatform("windows")]
+	public bool TryFindCommonName(string name, out string commonName)
+	{
+		// Like the display name: the local machine store first, then the domain; a failure in
+		// one context is logged and the other is still tried.
+		foreach (var contextType in new[] { ContextType.Machine, ContextType.Domain })
+		{
+			try
+			{
+				using var p = new PrincipalContext(contextType);
+				using var principal = UserPrincipal.FindByIdentity(p, name);
+				if (principal?.Name != null)
+				{
+					commonName = principal.Name;
+					return true;
+				}
+			}
+			catch (Exception ex)
+			{
+				ApplicationLog.WriteError(ex);
+			}
+		}
+
+		commonName = null;
+		return false;
+	}
+
+	[SupportedOSPlatform("windows")]
 	private string? GetDisplayName(string securityIdentifier, ContextType contextType)
 	{
 		try
