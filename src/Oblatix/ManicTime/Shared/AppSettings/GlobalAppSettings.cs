@@ -108,6 +108,8 @@ public class GlobalAppSettings
         public T Get<T>(string key) => GlobalAppSettings.Get<T>(configuration, documents, key);
 
         public string AuthenticationType() => Get<string>("AuthenticationType") ?? "ManicTime";
+
+        public bool MultitenancyEnabled() => Get<bool>("Multitenancy.Enabled");
     }
 
     private class Updater(GlobalAppSettings owner, SettingsScope scope, List<JObject> documents) : IGlobalAppSettingsUpdater

@@ -10,8 +10,6 @@ public static class GlobalAppSettingsSnapshotExtensions
 
     public static string Url(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("Url") ?? "http://127.0.0.1:8080";
 
-    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("Multitenancy.Enabled");
-
     public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot snapshot) =>
         snapshot.Get<string>("MinActivityDate") is { Length: > 0 } value
             ? DateTime.Parse(value, CultureInfo.InvariantCulture)

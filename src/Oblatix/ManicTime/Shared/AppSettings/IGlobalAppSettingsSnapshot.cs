@@ -8,6 +8,8 @@ public interface IGlobalAppSettingsSnapshot
     T Get<T>(string key);
 
     string AuthenticationType();
+
+    bool MultitenancyEnabled();
 }
 
 public interface IGlobalAppSettingsUpdater : IDisposable
