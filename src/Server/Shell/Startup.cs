@@ -5,6 +5,7 @@ using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Exceptions;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Server.Shell;
@@ -25,6 +26,7 @@ public class Startup(IConfiguration configuration, IContainer container, Assembl
         {
             o.OutputFormatters.Insert(0, UiRequestJsonOutputFormatter.Default);
             o.Filters.Add<ExceptionStatusFilter>();
+            o.Filters.Add<NewtonsoftJsonResultFilter>();
         });
         foreach (var assembly in additionalControllerAssemblies)
             mvc.AddApplicationPart(assembly);
