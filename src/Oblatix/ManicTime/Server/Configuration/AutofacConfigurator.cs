@@ -7,6 +7,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Logging;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
@@ -47,6 +48,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         // One subject: team saves go in as its observer and come out to every subscriber of the observable.
         builder.RegisterInstance(new Subject<TeamSaved>()).As<IObservable<TeamSaved>>().As<IObserver<TeamSaved>>();
         builder.RegisterActiveDirectory();
+        builder.RegisterPrimaryTeams();
 
         IContainer? container = null;
         builder.Register(_ => container!).As<IContainer>().ExternallyOwned();
