@@ -14,6 +14,7 @@ using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Tenants;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Notifications;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Settings;
@@ -42,6 +43,9 @@ public class UserServiceTests
     private static Task<ServerUser> SaveAsync(TestServer server, string type, string username, bool locked = false) =>
         server.Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew(type, username.ToLowerInvariant(), username, username[..3],
             server.Get<PasswordHasher>().HashPassword("pa55word"), "t", "c", locked ? TripleDesCipher.EncryptText("lock") : null), Ct);
+
+    private static Task SeedAsync<T>(TestServer server, string collection, string id, T document) =>
+        server.Get<DocumentDatabase>().SaveAsync(collection, id, document, Ct);
 
     private static async Task<ServerUser> LoadAsync(TestServer server, int userId) =>
         (await server.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(userId) with { IncludeArchived = true }, Ct)).Single();
@@ -169,9 +173,9 @@ public class UserServiceTests
         foreach (var id in new[] { 1, 2, 3 })
         {
             await SaveAsync(server, "ManicTime", $"u{id}@example.com");
-            await server.Get<ITimelineService>().SaveTimelineAsync(new Timeline($"t{id}", id, new("s", new("Usage")), null), Ct);
-            await server.Get<LeaveService>().SaveAsync(new Leave(0, id, 1, default, default), Ct);
-            await server.Get<NotificationService>().SaveAsync(new Notification(0, id, "hi", DateTime.UtcNow), Ct);
+            await SeedAsync(server, "timelines", $"t{id}", new Timeline($"t{id}", id, new("s", new("Usage")), null));
+            await SeedAsync(server, "leaves", $"{id}", new Leave(id, id, 1, default, default));
+            await SeedAsync(server, "notifications", $"{id}", new Notification(id, id, "hi", DateTime.UtcNow));
             await server.Get<AnnualLeaveDatabase>().SaveAsync(AnnualLeave.CreateNew(id, 2025, 20, AnnualLeaveCarryOver.Create(null, null)), Ct);
             Directory.CreateDirectory(Path.Combine(screenshots, id.ToString()));
             using var userScope = await settings.GetUpdaterAsync([SettingsScopes.User(id)]);
@@ -275,7 +279,7 @@ public class UserServiceTests
     {
         using var server = NewServer();
         await SaveAsync(server, "ManicTime", "ann@example.com");
-        await server.Get<ITimelineService>().SaveTimelineAsync(new Timeline("t1", 1, new("s", new("Usage")), "Laptop"), Ct);
+        await SeedAsync(server, "timelines", "t1", new Timeline("t1", 1, new("s", new("Usage")), "Laptop"));
         var error = new InvalidOperationException("boom");
         var helper = server.Get<ErrorHelper>();
         Assert.Equal($"Error on timeline t1, ann, Laptop, Usage. {error}", await helper.CreateTimelineErrorMessageAsync(error, "t1", Ct));

@@ -13,18 +13,6 @@ public class LeaveService(DocumentDatabase documentDatabase)
     public Task<Leave[]> GetAllAsync(CancellationToken cancellationToken) =>
         documentDatabase.GetAllAsync<Leave>(Collection, cancellationToken);
 
-    /// <summary>
-    /// A leave with Id 0 gets the next free id.
-    /// </summary>
-    public async Task<Leave> SaveAsync(Leave leave, CancellationToken cancellationToken)
-    {
-        if (leave.Id == 0)
-            leave = leave with { Id = await documentDatabase.NextIdAsync(Collection, cancellationToken).ConfigureAwait(false) };
-
-        await documentDatabase.SaveAsync(Collection, leave.Id.ToString(), leave, cancellationToken).ConfigureAwait(false);
-        return leave;
-    }
-
     public async Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken)
     {
         foreach (var leave in (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(l => l.UserId == userId))

@@ -13,18 +13,6 @@ public class NotificationService(DocumentDatabase documentDatabase)
     public Task<Notification[]> GetAllAsync(CancellationToken cancellationToken) =>
         documentDatabase.GetAllAsync<Notification>(Collection, cancellationToken);
 
-    /// <summary>
-    /// A notification with Id 0 gets the next free id.
-    /// </summary>
-    public async Task<Notification> SaveAsync(Notification notification, CancellationToken cancellationToken)
-    {
-        if (notification.Id == 0)
-            notification = notification with { Id = await documentDatabase.NextIdAsync(Collection, cancellationToken).ConfigureAwait(false) };
-
-        await documentDatabase.SaveAsync(Collection, notification.Id.ToString(), notification, cancellationToken).ConfigureAwait(false);
-        return notification;
-    }
-
     public async Task DeleteAllForUser(int userId, CancellationToken cancellationToken)
     {
         foreach (var notification in (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(n => n.UserId == userId))

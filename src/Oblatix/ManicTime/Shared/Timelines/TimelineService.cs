@@ -8,8 +8,6 @@ public interface ITimelineService
 
     Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken);
 
-    Task SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken);
-
     /// <summary>
     /// Deletes the timeline and logs the reason (and who asked, when given).
     /// </summary>
@@ -28,9 +26,6 @@ public class TimelineService(DocumentDatabase documentDatabase, ILogger<Timeline
 
     public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken) =>
         documentDatabase.GetAllAsync<Timeline>(Collection, cancellationToken);
-
-    public Task SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken) =>
-        documentDatabase.SaveAsync(Collection, timeline.TimelineKey, timeline, cancellationToken);
 
     public async Task DeleteTimelineAsync(string timelineKey, string reason, object? requestedBy, CancellationToken cancellationToken)
     {
