@@ -89,10 +89,10 @@ public class CollaboratorTests
         }
 
         var snapshot = server.Settings.GetSnapshot();
-        Assert.Equal(["r2", "r3"], snapshot.GetEmailReportingReports().Select(r => r.Id));
-        var kept = snapshot.GetEmailReportingReports()[0];
+        Assert.Equal(["r2", "r3"], snapshot.Get<EmailReportingReport[]>("emailReporting.reports").Select(r => r.Id));
+        var kept = snapshot.Get<EmailReportingReport[]>("emailReporting.reports")[0];
         Assert.Equal((4, new TimeOnly(8, 0), EmailReportType.Overtime, "a@b.c"), (kept.UserId, kept.StartTime, kept.EmailReportType, kept.Recipients[0]));
-        Assert.Equal(["r2"], snapshot.GetEmailReportingStateReports().Select(r => r.Id));
+        Assert.Equal(["r2"], snapshot.Get<EmailReportingStateReport[]>("emailReporting.stateReports").Select(r => r.Id));
 
         // An updater over a scope without email reporting does not copy the global reports into it.
         using (var updater = await server.Settings.GetUpdaterAsync([SettingsScopes.User(4)]))

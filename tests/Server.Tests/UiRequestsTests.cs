@@ -47,8 +47,8 @@ public class UiRequestsTests
         client.PostAsJsonAsync(UiRequestsController.Route + requestName, body);
 
     private static string[] ReportIds(TestServer server) =>
-        server.Settings.GetSnapshot().GetEmailReportingReports().Select(r => r.Id)
-            .Concat(server.Settings.GetSnapshot().GetEmailReportingStateReports().Select(s => "state " + s.Id)).ToArray();
+        server.Settings.GetSnapshot().Get<EmailReportingReport[]>("emailReporting.reports").Select(r => r.Id)
+            .Concat(server.Settings.GetSnapshot().Get<EmailReportingStateReport[]>("emailReporting.stateReports").Select(s => "state " + s.Id)).ToArray();
 
     [Fact]
     public async Task GetMailingSettingsListsReportsWithTheirLastSendDates()

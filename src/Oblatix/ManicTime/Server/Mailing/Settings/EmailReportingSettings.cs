@@ -28,12 +28,6 @@ public static class EmailReportingSettingsExtensions
     private const string ReportsKey = "emailReporting.reports";
     private const string StateReportsKey = "emailReporting.stateReports";
 
-    public static EmailReportingReport[] GetEmailReportingReports(this IGlobalAppSettingsSnapshot snapshot) =>
-        snapshot.Get<EmailReportingReport[]>(ReportsKey) ?? [];
-
-    public static EmailReportingStateReport[] GetEmailReportingStateReports(this IGlobalAppSettingsSnapshot snapshot) =>
-        snapshot.Get<EmailReportingStateReport[]>(StateReportsKey) ?? [];
-
     public static EmailReportingReport[] GetEmailReportingReports(this IGlobalAppSettingsUpdater updater) =>
         updater.Get<EmailReportingReport[]>(ReportsKey) ?? [];
 
