@@ -71,7 +71,7 @@ public class SettingsEndpointsTests
     {
         using var server = new TestServer();
         var (admin, other) = await StartWithAdminAsync(server);
-        await SaveUserAsync(server, "locked@example.com", "encrypted lock secret");
+        await server.Get<IUserDatabase>().SaveAsync((await SaveUserAsync(server, "locked@example.com", "encrypted lock secret")).Archive(), default);
         await SetAsync(server, "deployment", new { server = new { password = "pw" } });
 
         Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup")).StatusCode);

@@ -22,16 +22,18 @@ public class SignInTests
         (await client.GetFromJsonAsync<JsonElement>("ui-api/signIn")).GetProperty("operations").EnumerateArray().Select(o => o.GetString()!).ToArray();
 
     [Fact]
-    public async Task RightPasswordGetsCookieAndWrongLockedOrUnknownAreRefused()
+    public async Task RightPasswordGetsCookieAndWrongLockedArchivedOrUnknownAreRefused()
     {
         using var server = new TestServer();
         var client = server.Start();
         await SaveUserAsync(server, "Ann@example.com");
         await SaveUserAsync(server, "locked@example.com", "encrypted lock secret");
+        await server.Get<IUserDatabase>().SaveAsync((await SaveUserAsync(server, "archived@example.com")).Archive(), default);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("ui-api/signIn")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(client, "ann@example.com", "wrong"));
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(client, "locked@example.com", "secret1"));
+        Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(client, "archived@example.com", "secret1"));
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync(client, "nobody@example.com", "secret1"));
         Assert.Equal(HttpStatusCode.NoContent, await SignInAsync(client, "ANN@example.com", "secret1"));
 

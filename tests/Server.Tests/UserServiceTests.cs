@@ -48,7 +48,7 @@ public class UserServiceTests
         server.Get<DocumentDatabase>().SaveAsync(collection, id, document, Ct);
 
     private static async Task<ServerUser> LoadAsync(TestServer server, int userId) =>
-        (await server.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(userId) with { IncludeArchived = true }, Ct)).Single();
+        (await server.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(userId), Ct)).Single();
 
     private sealed class SsoUser(string key) : IUserSource
     {
@@ -149,6 +149,8 @@ public class UserServiceTests
 
         var many = await users.GetOrCreateUsersAsync([new SsoUser("a"), new SsoUser("b")], Ct);
         Assert.Equal([(1, false), (2, true)], many.Select(u => (u.UserId, u.Archived)));
+        var again = await users.GetOrCreateUserAsync(new SsoUser("b"), Ct);
+        Assert.Equal((2, true), (again.ServerUser.UserId, again.Existing));
     }
 
     [Fact]
@@ -182,6 +184,7 @@ public class UserServiceTests
             userScope.Set("theme", "dark");
             await userScope.CommitAsync();
         }
+        await db.SaveAsync((await LoadAsync(server, 1)).Archive(), Ct);
         await db.SaveAsync((await LoadAsync(server, 3)).Delete(), Ct);
 
         var users = server.Get<UserService>();

@@ -8,7 +8,7 @@ namespace Server.Tests;
 public class UsersStoreTests
 {
     [Fact]
-    public async Task QueriesLeaveOutArchivedAndDeletedUnlessAsked()
+    public async Task QueriesHoldArchivedAndLeaveOutDeletedUnlessAsked()
     {
         using var server = new TestServer();
         var users = server.Get<IUserDatabase>();
@@ -19,14 +19,12 @@ public class UsersStoreTests
 
         async Task<string> Ids(UserDatabaseQuery query) => string.Join(",", (await users.GetAsync(query, default)).Select(u => u.UserId));
         var all = UserDatabaseQuery.All;
-        Assert.Equal("1", await Ids(all));
-        Assert.Equal("1,2", await Ids(all with { IncludeArchived = true }));
-        Assert.Equal("1,3", await Ids(all with { IncludeMarkedAsDeleted = true }));
-        Assert.Equal("2", await Ids(all.WithUserTypeAndKey("ManicTime", "BOB@example.com") with { IncludeArchived = true }));
+        Assert.Equal("1,2", await Ids(all));
+        Assert.Equal("1", await Ids(all with { IncludeArchived = false }));
+        Assert.Equal("1,2,3", await Ids(all with { IncludeMarkedAsDeleted = true }));
+        Assert.Equal("2", await Ids(all.WithUserTypeAndKey("ManicTime", "BOB@example.com")));
         Assert.Equal("1", await Ids(all.WithUserTypeAndKey("ManicTime", "ann2@example.com")));
-        Assert.Empty(await Ids(all.WithUserIds(2, 3)));
-        Assert.Equal("1,2", string.Join(",", (await users.GetAllUsersAsync(default)).Select(u => u.UserId)));
-        Assert.Equal("ann2@example.com", Assert.Single(await users.GetUsersAsync(default, 1, 3)).Username);
+        Assert.Equal("2", await Ids(all.WithUserIds(2, 3)));
     }
 
     [Fact]

@@ -49,8 +49,8 @@ public class UserDatabase(DocumentDatabase documentDatabase) : IUserDatabase
         documentDatabase.DeleteAsync(Collection, userId.ToString(), cancellationToken);
 
     public Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken) =>
-        GetAsync(UserDatabaseQuery.All with { IncludeArchived = true }, cancellationToken);
+        GetAsync(UserDatabaseQuery.All, cancellationToken);
 
     public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds) =>
-        GetAsync(UserDatabaseQuery.All.WithUserIds(userIds) with { IncludeArchived = true }, cancellationToken);
+        GetAsync(UserDatabaseQuery.All.WithUserIds(userIds), cancellationToken);
 }

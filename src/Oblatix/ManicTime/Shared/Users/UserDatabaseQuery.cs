@@ -1,11 +1,11 @@
 namespace Oblatix.ManicTime.Shared.Users;
 
 /// <summary>
-/// Which users to read. Archived and deleted users are left out unless asked for.
+/// Which users to read. All holds archived users and leaves deleted ones out unless asked for.
 /// </summary>
 public record UserDatabaseQuery
 {
-    public static UserDatabaseQuery All { get; } = new();
+    public static UserDatabaseQuery All { get; } = new() { IncludeArchived = true };
 
     public IReadOnlyCollection<int>? UserIds { get; init; }
     public string? UserType { get; init; }

@@ -66,7 +66,7 @@ public class ManicTimeAuthenticationModule(
         var userSource = new ManicTimeUser(request.Username, request.Username);
         var users = await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken)
             .ConfigureAwait(false);
-        return users.SingleOrDefault(user => user.LockSecret == null && !user.Deactivated && passwordHasher.VerifyPassword(request.Password, user.Password));
+        return users.SingleOrDefault(user => user.LockSecret == null && !user.Deactivated && !user.Archived && passwordHasher.VerifyPassword(request.Password, user.Password));
     }
 
     private object GetSignedInUser()
