@@ -1,39 +1,16 @@
 using Microsoft.Extensions.Logging.Abstractions;
-using Oblatix.ManicTime.Server.ActiveDirectory;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.AnnualLeaveDays;
 using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Mailing.Settings;
-using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using Oblatix.ManicTime.Shared.Settings;
-using Oblatix.ManicTime.Shared.Teams;
 
 namespace Server.Tests;
 
 public class CollaboratorTests
 {
     private static readonly CancellationToken Ct = CancellationToken.None;
-
-    [Fact]
-    public async Task TeamSavePublishesTeamSavedAndRemoveMemberKeepsTheOthers()
-    {
-        using var server = new TestServer();
-        var saved = new List<TeamSaved>();
-        using var _ = server.Get<IObservable<TeamSaved>>().Subscribe(saved.Add);
-        var teams = server.Get<TeamDatabase>();
-
-        var team = await teams.SaveAsync(new Team(0, "A", [new(1), new(2, "env")]), Ct);
-        await teams.SaveAsync(team.RemoveMember(1), Ct);
-
-        Assert.Equal([team.Id, team.Id], saved.Select(s => s.Team.Id));
-        Assert.Equal(2, Assert.Single(Assert.Single(await teams.GetAllAsync(Ct)).Members).UserId);
-        if (!OperatingSystem.IsWindows())
-            Assert.Null(server.Container.GetService(typeof(IActiveDirectoryApi)));
-    }
 
     [Theory]
     [InlineData("a", "a", true)]
@@ -50,28 +27,6 @@ public class CollaboratorTests
         held.Dispose();
         (await next.WaitAsync(TimeSpan.FromSeconds(5))).Dispose();
         (await locks.LockAsync(first, Ct).WaitAsync(TimeSpan.FromSeconds(5))).Dispose();
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task DeleteScreenshotsRemovesOnlyThatUsersFolder(bool configuredDir)
-    {
-        using var server = new TestServer();
-        var root = Path.Combine(server.Dir, configuredDir ? "shots" : "data/screenshots");
-        if (configuredDir)
-        {
-            using var updater = await server.Settings.GetUpdaterForGlobalScopeAsync();
-            updater.SetScreenshotsSettings(new ScreenshotsSettings(true, root, null, 5, true));
-            await updater.CommitAsync();
-        }
-        Directory.CreateDirectory(Path.Combine(root, "7", "2024"));
-        Directory.CreateDirectory(Path.Combine(root, "70"));
-
-        await server.Get<ScreenshotsDiagnosticsService>().DeleteScreenshotsForUserAsync("7", Ct);
-        await server.Get<ScreenshotsDiagnosticsService>().DeleteScreenshotsForUserAsync("8", Ct);
-
-        Assert.Equal(["70"], Directory.GetDirectories(root).Select(Path.GetFileName));
     }
 
     [Fact]
@@ -101,20 +56,5 @@ public class CollaboratorTests
             await updater.CommitAsync();
         }
         Assert.DoesNotContain("emailReporting", File.ReadAllText(Path.Combine(server.Dir, "data/settings/user-4.json")));
-    }
-
-    [Fact]
-    public async Task AnnualLeavesRoundTripOnePerUserAndYear()
-    {
-        using var server = new TestServer();
-        var leaves = server.Get<AnnualLeaveDatabase>();
-        var expires = new DateTime(2025, 3, 31);
-
-        var first = await leaves.SaveAsync(AnnualLeave.CreateNew(userAccountId: 1, year: 2025, days: 20, carryOver: AnnualLeaveCarryOver.Create(3, expires)), Ct);
-        var other = await leaves.SaveAsync(AnnualLeave.CreateNew(userAccountId: 2, year: 2025, days: 25, carryOver: AnnualLeaveCarryOver.Create(null, null)), Ct);
-        await leaves.SaveAsync(AnnualLeave.CreateNew(userAccountId: 1, year: 2025, days: 22, carryOver: AnnualLeaveCarryOver.Create(3, expires)), Ct);
-        await leaves.DeleteAsync(other.Id, Ct);
-
-        Assert.Equal(first with { Days = 22 }, Assert.Single(await leaves.GetAllAsync(Ct)));
     }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
 
@@ -20,6 +21,8 @@ public class StartTests
 
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/")).StatusCode);
         Assert.True(Directory.Exists(Path.Combine(server.Dir, "data")));
+        if (!OperatingSystem.IsWindows())
+            Assert.Null(server.Container.GetService(typeof(IActiveDirectoryApi)));
 
         server.Stop();
         Assert.Contains("Server started on " + server.Url, server.Log);

@@ -92,8 +92,9 @@ public class UiRequestsTests
         var response = await SendAsync(client, "SaveAnnualLeavesRequest", new { year = 2025, carryOverExpDate = new DateTime(2025, 3, 31), users });
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await SendAsync(client, "SaveAnnualLeavesRequest", new { year = 2025, carryOverExpDate = new DateTime(2025, 3, 31), users = new[] { new { userId = 1, numberOfDays = 22, carryOverDays = 3 } } });
         Assert.Equal(
-            [new AnnualLeave(1, 1, 2025, 20, new AnnualLeaveCarryOver(3, new DateTime(2025, 3, 31))),
+            [new AnnualLeave(1, 1, 2025, 22, new AnnualLeaveCarryOver(3, new DateTime(2025, 3, 31))),
              new AnnualLeave(2, 2, 2025, 25, new AnnualLeaveCarryOver(null, new DateTime(2025, 3, 31)))],
             (await server.Get<AnnualLeaveDatabase>().GetAllAsync(default)).OrderBy(a => a.Id));
     }

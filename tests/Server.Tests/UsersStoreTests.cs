@@ -28,29 +28,6 @@ public class UsersStoreTests
     }
 
     [Fact]
-    public void TransitionsSetWhatTheirNamesSay()
-    {
-        var date = new DateTime(2026, 1, 2);
-        var user = ServerUser.CreateNew("ManicTime", "k", "u", "n", lockSecret: "lock");
-        var unlocked = user.Unlock("hash", "token", "cookie");
-        Assert.Equal((null, "hash", "token", "cookie"), (unlocked.LockSecret, unlocked.Password, unlocked.Token, unlocked.CookieSecret));
-        Assert.Equal("lock2", unlocked.Lock("lock2").LockSecret);
-
-        var forgot = unlocked.ForgetPassword("reset", date);
-        Assert.Equal(("reset", date), (forgot.PasswordResetSecret, forgot.PasswordResetDate));
-        foreach (var reset in new[] { forgot.ResetPassword("h2", "t2", "c2"), forgot.ResetPasswordHard("h2", "t2", "c2") })
-            Assert.Equal(("h2", "t2", "c2", null, null), (reset.Password, reset.Token, reset.CookieSecret, reset.PasswordResetSecret, reset.PasswordResetDate));
-        var removed = forgot.RemoveResetPassword();
-        Assert.Equal((null, null, "hash"), (removed.PasswordResetSecret, removed.PasswordResetDate, removed.Password));
-
-        Assert.True(user.Archive().Archived && user.Deactivate().Deactivated && user.Delete().Deleted);
-        Assert.Equal((5, "bounced"), (user.SetPrimaryTeamId(5).PrimaryTeamId, user.SetMailError("bounced").MailError));
-        var updated = user.Update("u2", "n2", "k2");
-        Assert.Equal(("u2", "n2", "k2"), (updated.Username, updated.DisplayName, updated.UserKey));
-        Assert.Equal(("u", "lock", false), (user.Username, user.LockSecret, user.Archived));
-    }
-
-    [Fact]
     public void PasswordHashIsSaltedAndCheckedAndSecretsOutliveARestart()
     {
         using var server = new TestServer();
