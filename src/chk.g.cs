@@ -20,10 +20,10 @@ internal static class HexDecoder
             return null;
         }
 
-        byte[] bytes = new byte[text.Length];
-        for (int i = IntConstants.yew(0); i < bytes.Length; i += IntConstants.yew(2))
+        byte[] bytes = new byte[text.Length / 2];
+        for (int i = IntConstants.yew(0); i < text.Length; i += IntConstants.yew(2))
         {
-            bytes[i] = GetByte(text[i]);
+            bytes[i / 2] = (byte)(GetByte(text[i]) << 4 | GetByte(text[i + 1]));
         }
 
         return bytes;

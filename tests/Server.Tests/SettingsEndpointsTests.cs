@@ -75,6 +75,8 @@ public class SettingsEndpointsTests
         await SetAsync(server, "deployment", new { server = new { password = "pw" } });
 
         Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.PostAsync("ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup/checkUser?clientUsername=ann@example.com")).StatusCode);
         Assert.Equal("pw", (await admin.GetFromJsonAsync<JsonElement>("ui-api/setup")).GetProperty("server").GetProperty("password").GetString());
 
         foreach (var (name, expected) in new[] { ("ANN@example.com", ClientValidStatus.Valid), ("locked@example.com", ClientValidStatus.Locked), ("nobody@example.com", ClientValidStatus.Invalid), ("", ClientValidStatus.Invalid) })

@@ -82,10 +82,13 @@ public class UiRequestsTests
     }
 
     [Fact]
-    public async Task SaveAnnualLeavesSavesUsersWithDaysAndSkipsUserWithNone()
+    public async Task SaveAnnualLeavesSavesUsersWithDaysAndSkipsUserWithNoneButNothingForNonAdministrator()
     {
         using var server = new TestServer();
         var client = await StartAsAdministratorAsync(server);
+        var bob = server.NewClient();
+        await bob.PostAsJsonAsync("ui-api/signIn", new { username = "bob@example.com", password = "secret1" });
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(bob, "SaveAnnualLeavesRequest", new { year = 2025, users = new[] { new { userId = 2, numberOfDays = 30 } } })).StatusCode);
         var users = new[] { (1, 20, (int?)3), (2, 25, null), (3, 0, 5) }
             .Select(u => new { userId = u.Item1, username = "u" + u.Item1, numberOfDays = u.Item2, carryOverDays = u.Item3 });
 
@@ -108,7 +111,7 @@ public class UiRequestsTests
 
         Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(client, "NoSuchRequest", new { })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(anonymous, "SaveAnnualLeavesRequest", new { })).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "SaveAnnualLeavesRequest", new { })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(client, "SaveAnnualLeavesRequest", new { })).StatusCode);
 
         await server.Get<IUserDatabase>().DeleteAsync(3, default);
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(client, "SaveAnnualLeavesRequest", new { })).StatusCode);

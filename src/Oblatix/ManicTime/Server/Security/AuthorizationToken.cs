@@ -7,7 +7,8 @@ public enum Operation
     ViewUsers,
     CreateSetup,
     EditScreenshotsSettings,
-    EditEmailReportsSettings
+    EditEmailReportsSettings,
+    EditAnnualLeaves
 }
 
 /// <summary>

@@ -144,7 +144,7 @@ public partial class UserService(ServerConfig serverConfig,
             throw new FaultException<UserNotFoundDto>(new UserNotFoundDto(), "User not found");
         }
 
-        var userPropertiesCommand = databaseRepository.PrivateWriteToken.UserProperties.AsEnumerable();
+        var userPropertiesCommand = databaseRepository.PrivateWriteToken.UserProperties.AsEnumerable().Where(x => x.UserId == userId);
 
         if (user.UserProperties.Any())
         {
@@ -157,7 +157,7 @@ public partial class UserService(ServerConfig serverConfig,
         await userPropertiesCommand.ExecuteDeleteAsync(cancellationToken);
 
         var userPropertyValues = await databaseRepository.PrivateWriteToken.UserPropertyValues.AsEnumerable()
-           .Where(x => !x.Deleted).Where(x=>x.PropertyType == UserPropertyValue.EmailValuePropertyType && x.UserProperty?.Delete == true)
+           .Where(x => !x.Deleted).Where(x=>x.PropertyType == UserPropertyValue.EmailValuePropertyType && x.UserProperty?.UserId == userId && x.UserProperty?.Delete == true)
            .ToArrayIfNotEmptyAsync(cancellationToken);
 
         if (userPropertyValues != null)
@@ -486,9 +486,9 @@ public partial class UserService(ServerConfig serverConfig,
             }
 
             // No row means every operation is allowed. A row with a null set means none is
-            // allowed. Otherwise the stored set is used.
-            var result = allAllowedOperations.TryGetValue(user.Id, out var allowedOperations)
-                ? allowedOperations?.ToHashSet() ?? new HashSet<ServerUserOperation>()
+            // allowed. Otherwise every operation but the denied ones is allowed.
+            var result = allAllowedOperations.TryGetValue(user.Id, out var deniedOperations)
+                ? deniedOperations == null ? new HashSet<ServerUserOperation>() : Enum.GetValues<ServerUserOperation>().Except(deniedOperations).ToHashSet()
                 : Enum.GetValues<ServerUserOperation>().ToHashSet();
 
             // For non-Windows users this replaces the result with everything except the non-admin

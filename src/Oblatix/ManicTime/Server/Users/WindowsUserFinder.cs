@@ -105,7 +105,7 @@ public class WindowsUserFinder : IWindowsUserFinder
 		try
 		{
 			using var p = new PrincipalContext(contextType);
-			var principal = UserPrincipal.FindByIdentity(p, securityIdentifier);
+			using var principal = UserPrincipal.FindByIdentity(p, securityIdentifier);
 			if (principal != null)
 			{
 				// DisplayName may itself be null, in which case the next context is tried.

@@ -46,6 +46,7 @@ public class SetupController : Controller
     [Route("checkUser")]
     public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -87,6 +88,7 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
         var deploymentFileDto = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
