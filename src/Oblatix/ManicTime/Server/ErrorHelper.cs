@@ -12,17 +12,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server
 {
-    public static class EnumerableExtensions
-    {
-        public static bool IsNullOrEmpty<T>([NotNullWhen(false)] this IList<T> collection)
-        {
-            return collection == null || collection.Count == 0;
-        }
-    }
-}
-
-namespace Oblatix.ManicTime.Server
-{
     public class ErrorHelper
     {
         private readonly ITimelineService _timelineService;
