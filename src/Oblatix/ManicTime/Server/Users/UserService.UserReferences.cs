@@ -36,26 +36,26 @@ namespace Oblatix.ManicTime.Server.Users {
                 await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
                 // All annual leave records are loaded and filtered in memory, so this step grows
                 // with the total record count, not with this user's.
-                AnnualLeave[] data1 = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(yr => yr.UserId == user.UserId).ToArray();
-                foreach (AnnualLeave i in data1) {
-                    await _annualLeaveDatabase.DeleteAsync(i.Id, CancellationToken.None).ConfigureAwait(false);
+                AnnualLeave[] userAnnualLeaves = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(annualLeave => annualLeave.UserId == user.UserId).ToArray();
+                foreach (AnnualLeave annualLeave in userAnnualLeaves) {
+                    await _annualLeaveDatabase.DeleteAsync(annualLeave.Id, CancellationToken.None).ConfigureAwait(false);
                 }
 
                 if (_multitenancySettings.Enabled) {
                     await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                     await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                     
-                    using var collection3 = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
-                    collection3.DeleteAll();
-                    await collection3.CommitAsync(cancellationToken).ConfigureAwait(false);
+                    using var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                    assignmentUpdater.DeleteAll();
+                    await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
             }
 
-            var data2 = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-            foreach (var item in data2) {
+            var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            foreach (var team in teams) {
                 // Only teams that contain the user are saved again. Other teams are not rewritten.
-                if (item.Members.Any(member => member.UserId == user.UserId)) {
-                    await _teamDatabase.SaveAsync(item.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
+                if (team.Members.Any(member => member.UserId == user.UserId)) {
+                    await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
                 }
             }
 
@@ -74,10 +74,10 @@ namespace Oblatix.ManicTime.Server.Users {
             }
 
             if (!_multitenancySettings.Enabled) {
-                using var div2 = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                using var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
                 // Only assignments whose UserId matches are removed.
-                div2.DeleteRange(x => x.UserId == user.UserId);
-                await div2.CommitAsync(cancellationToken).ConfigureAwait(false);
+                assignmentUpdater.DeleteRange(x => x.UserId == user.UserId);
+                await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
             }
 
             // This runs last, so a failure in any earlier step leaves the user record in place.
