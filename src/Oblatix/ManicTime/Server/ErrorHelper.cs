@@ -31,13 +31,13 @@ namespace Oblatix.ManicTime.Server
         {
             // The tuple items are key, owner display name, device display name, and schema type
             // name.
-            Tuple<string, string, string, string> timelineAsync = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-            if (timelineAsync == null)
+            Tuple<string, string, string, string> timelineDetails = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            if (timelineDetails == null)
             {
                 return $"Error on timeline {timelineKey}. {ex}";
             }
 
-            return $"Error on timeline {timelineAsync.Item1}, {timelineAsync.Item2}, {timelineAsync.Item3}, {timelineAsync.Item4}. {ex}";
+            return $"Error on timeline {timelineDetails.Item1}, {timelineDetails.Item2}, {timelineDetails.Item3}, {timelineDetails.Item4}. {ex}";
         }
 
         private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
