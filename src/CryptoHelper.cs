@@ -9,7 +9,7 @@ internal static class CryptoHelper
     /// <summary>
     /// Creates a new RSA key.
     /// </summary>
-    public static RSACryptoServiceProvider wip()
+    public static RSACryptoServiceProvider CreateKeyProvider()
     {
         return new RSACryptoServiceProvider();
     }
@@ -17,14 +17,14 @@ internal static class CryptoHelper
     /// <summary>
     /// Loads the key held in the element into the given provider.
     /// </summary>
-    public static void wii(RSACryptoServiceProvider keyProvider, XmlReader reader, string elementName)
+    public static void ReadKey(RSACryptoServiceProvider keyProvider, XmlReader reader, string elementName)
     {
         reader.ReadStartElement(elementName);
         keyProvider.FromXmlString(reader.ReadOuterXml());
         reader.ReadEndElement();
     }
 
-    public static byte[] wif(XmlReader reader, string elementName)
+    public static byte[] ReadData(XmlReader reader, string elementName)
     {
         return Convert.FromBase64String(reader.ReadElementString(elementName));
     }
@@ -32,7 +32,7 @@ internal static class CryptoHelper
     /// <summary>
     /// Writes the key into the element, with its private part only when asked.
     /// </summary>
-    public static void wih(RSACryptoServiceProvider keyProvider, XmlWriter writer, string elementName, bool includePrivate)
+    public static void WriteKey(RSACryptoServiceProvider keyProvider, XmlWriter writer, string elementName, bool includePrivate)
     {
         writer.WriteStartElement(elementName);
         writer.WriteRaw(keyProvider.ToXmlString(includePrivate));

@@ -53,7 +53,7 @@ internal class ReportSettings
                 description = value;
                 // A new description gets a fresh key, and data made under the old key is dropped
                 // with it.
-                keyProvider = CryptoHelper.wip();
+                keyProvider = CryptoHelper.CreateKeyProvider();
                 primaryData = null;
                 secondaryData = null;
             }
@@ -147,11 +147,11 @@ internal class ReportSettings
     {
         get
         {
-            // A null block is filled on first read by SettingsLoader.whb, which is also what
+            // A null block is filled on first read by SettingsLoader.LoadDataBlocks, which is also what
             // happens after a Description or Rank change.
             if (primaryData == null)
             {
-                SettingsLoader.whb(this);
+                SettingsLoader.LoadDataBlocks(this);
             }
 
             return primaryData;
@@ -168,7 +168,7 @@ internal class ReportSettings
         {
             if (secondaryData == null)
             {
-                SettingsLoader.whb(this);
+                SettingsLoader.LoadDataBlocks(this);
             }
 
             return secondaryData;
@@ -221,15 +221,15 @@ internal class ReportSettings
             else if (elementName == StringConstants.yeq(17390))
             {
                 // Fills the existing provider, so the constructor must already have created one.
-                CryptoHelper.wii(keyProvider, reader, StringConstants.yeq(17390));
+                CryptoHelper.ReadKey(keyProvider, reader, StringConstants.yeq(17390));
             }
             else if (elementName == StringConstants.yeq(17337))
             {
-                primaryData = CryptoHelper.wif(reader, StringConstants.yeq(17337));
+                primaryData = CryptoHelper.ReadData(reader, StringConstants.yeq(17337));
             }
             else if (elementName == StringConstants.yeq(17289))
             {
-                secondaryData = CryptoHelper.wif(reader, StringConstants.yeq(17289));
+                secondaryData = CryptoHelper.ReadData(reader, StringConstants.yeq(17289));
             }
             else if (elementName == StringConstants.yeq(17365))
             {
@@ -273,7 +273,7 @@ internal class ReportSettings
             writer.WriteElementString(StringConstants.yeq(17519), Description);
         }
 
-        CryptoHelper.wih(KeyProvider, writer, StringConstants.yeq(17535), includePrivate);
+        CryptoHelper.WriteKey(KeyProvider, writer, StringConstants.yeq(17535), includePrivate);
         // Reads through the properties, so a cleared block is reloaded before it is encoded.
         writer.WriteElementString(StringConstants.yeq(17523), Convert.ToBase64String(PrimaryData));
         writer.WriteElementString(StringConstants.yeq(17475), Convert.ToBase64String(SecondaryData));
@@ -301,6 +301,6 @@ internal class ReportSettings
         rank = IntConstants.yew(7);
         isActive = IntConstants.yew(2) != 0;
         // Created up front so ReadXml and WriteXmlContent always have a key to work with.
-        keyProvider = CryptoHelper.wip();
+        keyProvider = CryptoHelper.CreateKeyProvider();
     }
 }

@@ -4,6 +4,6 @@
 /// </summary>
 internal static class SettingsLoader
 {
-    public static void whb(ReportSettings settings) =>
+    public static void LoadDataBlocks(ReportSettings settings) =>
         throw new NotSupportedException("How the report data blocks are made is not part of this code.");
 }
