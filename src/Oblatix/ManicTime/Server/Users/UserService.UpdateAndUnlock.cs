@@ -11,20 +11,20 @@ public partial class UserService : IUserService
     {
         using var _ = Profiler.Task( "UserService.UpdateNameFromActiveDirectory" );
 
-        WindowsUser? windowsUser2 = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows" ? _windowsUserFinder.FindBySecurityId( user.UserKey ) : null;
+        WindowsUser? windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows" ? _windowsUserFinder.FindBySecurityId( user.UserKey ) : null;
 
-        if( windowsUser2 is null )
+        if( windowsUser is null )
         {
             return;
         }
 
-        var details = await windowsUser2.GetUserDetailsAsync( TimeSpan.FromSeconds( 30 ), cancellationToken );
+        var details = await windowsUser.GetUserDetailsAsync( TimeSpan.FromSeconds( 30 ), cancellationToken );
 
         string? name = details?.Name;
 
-        if( ( name is not null && user.DisplayName != name ) || user.Username != windowsUser2.Username )
+        if( ( name is not null && user.DisplayName != name ) || user.Username != windowsUser.Username )
         {
-            await _userDatabase.SaveAsync( user.Update( windowsUser2.Username, name ?? user.DisplayName, user.UserKey ), cancellationToken ).ConfigureAwait( false );
+            await _userDatabase.SaveAsync( user.Update( windowsUser.Username, name ?? user.DisplayName, user.UserKey ), cancellationToken ).ConfigureAwait( false );
         }
     }
 
